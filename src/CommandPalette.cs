@@ -5,6 +5,7 @@ using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 namespace Zenvora.Desktop;
+internal sealed record WorkspaceCommand(string Label,string Detail,string Shortcut,Action Run);
 internal sealed class CommandPalette:Form{
 private readonly WorkspaceCommand[] commands;
 private readonly TextBox search=new(){Dock=DockStyle.Top,PlaceholderText="Bir sayfa veya araç ara…",Font=new Font("Segoe UI",13),Margin=new Padding(0,0,0,12)};

@@ -16,7 +16,7 @@ internal const string AppVersion="1.1.2";
 /// of the advertised capabilities.
 /// </summary>
 internal static readonly string[]Actions={"status","notes","timer","focus","commandPalette","downloads","zoomIn","zoomOut","zoomReset","pin","login","googleLogin"};
-[GeneratedRegex("^[A-Za-z0-9_-]{1,96}$",RegexOptions.CultureInvariant)]private static partial Regex IdPattern();
+[GeneratedRegex("^[A-Za-z0-9_-]{1,96}$",RegexOptions.CultureInvariant)]internal static partial Regex IdPattern();
 /// <summary>
 /// Checks both the character count and the UTF-8 byte count against 4096 before parsing, so
 /// multi-byte text cannot get past the limit. Depth is capped at 5. Only an object whose "channel"

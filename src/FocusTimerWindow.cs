@@ -2,6 +2,8 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace Zenvora.Desktop;
 
+internal enum FocusTimerState { Ready, Running, Paused, Completed }
+
 internal sealed class FocusTimerStatusEventArgs(FocusTimerState state, TimeSpan remaining,
     TimeSpan total, int cycle) : EventArgs
 {

@@ -132,7 +132,7 @@ internal sealed class MainWindow:Form
     void UpdateTimerStatus(FocusTimerStatusEventArgs value)
     {
         if(IsDisposed)return;
-        timerStatus.Visible=value.State!=FocusTimerState.NotStarted;
+        timerStatus.Visible=value.State!=FocusTimerState.Ready;
         // Whole minutes come from the total, so an hour or more shows as, for example, 75:00;
         // negative remainders show as 00:00.
         var minutes=Math.Max(0,(int)value.Remaining.TotalMinutes);var seconds=Math.Max(0,value.Remaining.Seconds);
