@@ -10,6 +10,16 @@ namespace Zenvora.Desktop.Tests;
 /// <summary>Runs the app's windows on a UI thread of their own, with a fresh profile folder.</summary>
 internal static class Ui
 {
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> work = [];
+
+    /// <summary>Mono's WinForms posts to the first UI thread it saw, so every test runs on one thread.</summary>
+    static Ui()
+    {
+        var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
     internal static void Run(Action<string> test)
     {
         var profile = Path.Combine(Path.GetTempPath(), "zenvora-ui-tests-" + Guid.NewGuid().ToString("N"));
@@ -17,16 +27,19 @@ internal static class Ui
         // MainWindow keeps its files under the local application data folder, which Mono takes from XDG_DATA_HOME.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile);
         ExceptionDispatchInfo? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        work.Add(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            if (SynchronizationContext.Current is null) SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try { test(Path.Combine(profile, "Zenvora", "Desktop")); }
             catch (Exception exception) { failure = ExceptionDispatchInfo.Capture(exception); }
-            finally { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose(); }
+            finally
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
+                done.Set();
+            }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         try { Directory.Delete(profile, true); } catch (Exception) { }
         failure?.Throw();
     }
@@ -60,6 +73,13 @@ internal static class Ui
         timer.Start();
     }
 
+    /// <summary>Answers the next save dialog with the given path, typed into its file name box.</summary>
+    internal static void SaveAs(string path) => Answer(dialog =>
+    {
+        Find<ComboBox>(dialog, box => box.Text == Path.GetFileName(path)).Text = path;
+        Button(dialog, "Save").PerformClick();
+    });
+
     internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
     internal static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control => All(root).OfType<T>().First(control => match?.Invoke(control) ?? true);
@@ -70,7 +90,7 @@ internal static class Ui
     {
         var window = new MainWindow();
         window.Show();
-        Until(() => Status(window) == "Çalışma alanın hazır", "the workspace is ready");
+        Until(() => Status(window) == "Çalışma alanın hazır", "the workspace is ready, not " + Status(window));
         return window;
     }
 
