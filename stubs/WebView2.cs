@@ -1,8 +1,8 @@
 // Stand-in for the Microsoft Edge WebView2 control and its browser runtime (Microsoft.Web.WebView2),
 // which cannot run on this machine. It renders no page: the control shows the address of the page it
 // holds. Navigations raise the control's events in order on the UI thread, history backs Back and
-// Forward, cookies are kept in memory and downloads fetch their bytes for real. PostMessageFromPage and
-// StartDownload play the page's part for tests and examples.
+// Forward, cookies are kept in memory and downloads fetch their bytes for real. ClickLink, OpenWindow,
+// PostMessageFromPage and StartDownload play the page's part for tests and examples.
 using System.Net.Http;
 using Microsoft.Web.WebView2.Core;
 
@@ -266,14 +266,21 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2SourceChangedEventArgs>? SourceChanged;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
-        public event EventHandler<CoreWebView2LaunchingExternalUriSchemeEventArgs>? LaunchingExternalUriScheme;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs>? DownloadStarting;
+#pragma warning disable CS0067 // the stand-in has no external schemes and no browser process to fail
+        public event EventHandler<CoreWebView2LaunchingExternalUriSchemeEventArgs>? LaunchingExternalUriScheme;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs>? ProcessFailed;
+#pragma warning restore CS0067
 
-        public void Navigate(string uri)
+        public void Navigate(string uri) => Open(uri, false);
+
+        /// <summary>The page's part: the person follows a link on the shown page.</summary>
+        public void ClickLink(string uri) => Open(uri, true);
+
+        private void Open(string uri, bool userInitiated)
         {
             var address = new Uri(uri, UriKind.Absolute).AbsoluteUri;
-            context.Post(_ => Load(address, false, () =>
+            context.Post(_ => Load(address, userInitiated, () =>
             {
                 history.RemoveRange(index + 1, history.Count - index - 1);
                 history.Add(address);
@@ -307,6 +314,9 @@ namespace Microsoft.Web.WebView2.Core
             ContentLoading?.Invoke(this, new());
             NavigationCompleted?.Invoke(this, new(starting.NavigationId, true, CoreWebView2WebErrorStatus.Unknown));
         }
+
+        /// <summary>The page's part: the person opens a link in a new window.</summary>
+        public void OpenWindow(string uri) => context.Post(_ => NewWindowRequested?.Invoke(this, new(uri, true)), null);
 
         /// <summary>The page it shows has no focused element, so a script asking about focus gets false.</summary>
         public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("false");

@@ -32,6 +32,21 @@ public class ShellTests
     });
 
     [Fact]
+    public void OffSiteAndSignInNavigationsFromThePageAreIntercepted() => Ui.Run(profile =>
+    {
+        using var window = Ui.Start();
+        var page = Ui.Page(window);
+        page.ClickLink("https://example.org/kaynak");
+        page.OpenWindow("https://zenvora.com.evil.invalid/");
+        page.ClickLink("https://zenvora.com/giris");
+        Ui.Until(() => Ui.Status(window).StartsWith("Giriş", StringComparison.Ordinal), "the system-browser sign-in");
+        Assert.Equal("https://zenvora.com/hesabim", page.Source);
+        page.OpenWindow("https://zenvora.com/reels");
+        Ui.Until(() => page.Source == "https://zenvora.com/reels", "the popup opened in place");
+        Assert.True(page.CanGoBack);
+    });
+
+    [Fact]
     public void PaletteSearchesInTurkishAndRunsTheChosenCommand() => Ui.Run(profile =>
     {
         using var window = Ui.Start();
