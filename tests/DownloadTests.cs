@@ -25,6 +25,11 @@ public class DownloadTests
         list.Items[0].Selected = true;
         Ui.Button(downloads, "Duraklat").PerformClick();
         Assert.Equal("Duraklatıldı", list.Items[0].SubItems[2].Text);
+        string? question = null;
+        Ui.Answer(dialog => { question = dialog.Text; dialog.DialogResult = DialogResult.No; });
+        window.Close();
+        Assert.Equal("İndirmeler sürüyor", question);
+        Assert.False(window.IsDisposed);
         Ui.Button(downloads, "Devam et").PerformClick();
         Ui.Until(() => list.Items[0].SubItems[2].Text == "Tamamlandı", "the finished download");
         Assert.Equal(File.ReadAllBytes(Path.Combine(files, "ders.pdf")), File.ReadAllBytes(target));

@@ -108,9 +108,13 @@ public class ShellTests
     });
 
     [Fact]
-    public void ExitSavesTheWindowPlacement() => Ui.Run(profile =>
+    public void AboutOpensAndExitSavesTheWindowPlacement() => Ui.Run(profile =>
     {
         var window = Ui.Start();
+        string? about = null;
+        Ui.Answer(dialog => { about = dialog.Text; dialog.DialogResult = DialogResult.OK; });
+        Ui.Menu(window, "Uygulama hakkında").PerformClick();
+        Assert.Equal("Üniversiten", about);
         window.Bounds = new Rectangle(60, 50, 1100, 720);
         Ui.Menu(window, "Çıkış").PerformClick();
         Assert.True(window.IsDisposed);
